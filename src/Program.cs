@@ -25,21 +25,21 @@ internal static class Program
 
             // Keys are matched case-insensitively, so "--PID" and "--pid" are the same option. If
             // a key appears twice, the later value wins.
-            var a = ParseArgs(args);
+            var options = ParseArgs(args);
 
             // A missing, non-numeric, negative or overflowing pid becomes 0 or less, which skips
             // the wait below.
-            int pid = TryParseInt(Get(a, "pid"));
-            string installerPath = Get(a, "installer") ?? "";
+            int pid = TryParseInt(Get(options, "pid"));
+            string installerPath = Get(options, "installer") ?? "";
             // Installer args, restart args and the tag value arrive Base64-encoded UTF-8. Blank or
             // invalid Base64 becomes an empty string rather than failing.
-            string installerArgs = FromBase64(Get(a, "installer-args"));
-            string logPath = Get(a, "log");
-            string restartExe = Get(a, "restart-exe");
-            string restartArgs = FromBase64(Get(a, "restart-args"));
-            string cleanupDir = Get(a, "cleanup-dir");
-            string tagFile = Get(a, "tag-file");
-            string tagValue = FromBase64(Get(a, "tag-value"));
+            string installerArgs = FromBase64(Get(options, "installer-args"));
+            string logPath = Get(options, "log");
+            string restartExe = Get(options, "restart-exe");
+            string restartArgs = FromBase64(Get(options, "restart-args"));
+            string cleanupDir = Get(options, "cleanup-dir");
+            string tagFile = Get(options, "tag-file");
+            string tagValue = FromBase64(Get(options, "tag-value"));
 
             // This global mutex lets only one helper launch an installer at a time, across
             // sessions. A second helper that cannot get it within 2 s exits with 4.
