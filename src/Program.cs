@@ -47,58 +47,71 @@ internal static class Program
             if (!lockMutex.WaitOne(TimeSpan.FromSeconds(2)))
                 return 4;
 
-            // The wait gives up after 3 minutes and the update continues anyway. Reaching the
-            // timeout is not treated as an error.
-            if (pid > 0)
-                WaitForProcessExit(pid, TimeSpan.FromMinutes(3));
-
-            // This check runs after the wait, so it sees the file as it exists once the
-            // application has closed.
-            if (string.IsNullOrWhiteSpace(installerPath) || !File.Exists(installerPath))
-                return 2;
-
-            // The helper checks its own executable before the installer. Either check throws on
-            // failure, and the catch below turns that into exit code 1, so nothing is launched.
-            GarreVioSignatureValidator.ValidateSignedExecutable(GetCurrentExecutablePath(), "GarreVio");
-            GarreVioSignatureValidator.ValidateSignedExecutable(installerPath, "Instalador VALDAZA");
-
-            // The log path is quoted because it may contain spaces. The quoting doubles any
-            // embedded quote (see QuoteForInnoArgument).
-            var effectiveArgs = string.IsNullOrWhiteSpace(logPath)
-                ? installerArgs
-                : installerArgs + " /LOG=" + QuoteForInnoArgument(logPath);
-
-            // An installer already running from this same full path also yields 4, the same code
-            // as a busy mutex.
-            if (IsInstallerAlreadyRunning(installerPath))
-                return 4;
-
-            // Pequena pausa para garantir que o app antigo já saiu e a memória foi liberada.
-            Thread.Sleep(1500);
-
-            var info = new ProcessStartInfo
+            // The mutex is released on every way out, so a helper waiting for it gets it rather
+            // than an abandoned mutex.
+            try
             {
-                FileName = installerPath,
-                Arguments = effectiveArgs,
-                UseShellExecute = true,
-                WindowStyle = ProcessWindowStyle.Normal,
-                WorkingDirectory = Path.GetDirectoryName(installerPath) ?? AppContext.BaseDirectory
-            };
+                // The wait gives up after 3 minutes and the update continues anyway. Reaching the
+                // timeout is not treated as an error.
+                if (pid > 0)
+                    WaitForProcessExit(pid, TimeSpan.FromMinutes(3));
 
-            // With UseShellExecute set to true, Start can return null instead of a process. That
-            // case is reported as 3.
-            var installerProcess = Process.Start(info);
-            if (installerProcess is null)
-                return 3;
+                // This check runs after the wait, so it sees the file as it exists once the
+                // application has closed.
+                if (string.IsNullOrWhiteSpace(installerPath) || !File.Exists(installerPath))
+                    return 2;
 
-            // Both follow-ups swallow their own errors, so the exit code still reflects only the
-            // installer launch.
-            TryCleanupDownloadFolder(cleanupDir, installerPath);
-            TryWriteTag(tagFile, tagValue);
+                // The installer stays open, shared for reading only, from before its check until the
+                // helper exits, so the file that is started is the one that was checked.
+                using var installerFile = new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-            // Não depende de /RESTARTAPPLICATIONS para reabrir.
-            // Não abre VALDAZA.PODC2.exe daqui.
-            return 0;
+                // The helper checks its own executable before the installer. Either check throws on
+                // failure, and the catch below turns that into exit code 1, so nothing is launched.
+                GarreVioSignatureValidator.ValidateSignedExecutable(GetCurrentExecutablePath(), "GarreVio");
+                GarreVioSignatureValidator.ValidateSignedExecutable(installerPath, "Instalador VALDAZA");
+
+                // The log path is quoted because it may contain spaces. The quoting doubles any
+                // embedded quote (see QuoteForInnoArgument).
+                var effectiveArgs = string.IsNullOrWhiteSpace(logPath)
+                    ? installerArgs
+                    : installerArgs + " /LOG=" + QuoteForInnoArgument(logPath);
+
+                // An installer already running from this same full path also yields 4, the same code
+                // as a busy mutex.
+                if (IsInstallerAlreadyRunning(installerPath))
+                    return 4;
+
+                // Pequena pausa para garantir que o app antigo já saiu e a memória foi liberada.
+                Thread.Sleep(1500);
+
+                var info = new ProcessStartInfo
+                {
+                    FileName = installerPath,
+                    Arguments = effectiveArgs,
+                    UseShellExecute = true,
+                    WindowStyle = ProcessWindowStyle.Normal,
+                    WorkingDirectory = Path.GetDirectoryName(installerPath) ?? AppContext.BaseDirectory
+                };
+
+                // With UseShellExecute set to true, Start can return null instead of a process. That
+                // case is reported as 3.
+                var installerProcess = Process.Start(info);
+                if (installerProcess is null)
+                    return 3;
+
+                // Both follow-ups swallow their own errors, so the exit code still reflects only the
+                // installer launch.
+                TryCleanupDownloadFolder(cleanupDir, installerPath);
+                TryWriteTag(tagFile, tagValue);
+
+                // Não depende de /RESTARTAPPLICATIONS para reabrir.
+                // Não abre VALDAZA.PODC2.exe daqui.
+                return 0;
+            }
+            finally
+            {
+                lockMutex.ReleaseMutex();
+            }
         }
         catch
         {

@@ -22,6 +22,8 @@ public sealed class WineRelease : IDisposable
         while (!File.Exists(Path.Combine(repo, "stubs", "wine-publish")))
             repo = Path.GetDirectoryName(repo.TrimEnd('/'))!;
         Assert.Equal(0, Run("bash", new(), Path.Combine(repo, "stubs", "wine-publish"), Root));
+        // Makes the prefix now, so that no test's timing includes it.
+        Run("wineboot", new());
         Thumbprint = File.ReadAllText(Path.Combine(Root, "thumbprint.txt")).Trim();
     }
 
@@ -33,8 +35,8 @@ public sealed class WineRelease : IDisposable
 
     public static string WindowsPath(string path) => "Z:" + path.Replace('/', '\\');
 
-    /// <summary>Runs a command with only the VALDAZA_ settings given here.</summary>
-    public int Run(string command, Dictionary<string, string> settings, params string[] args)
+    /// <summary>Starts a command with only the VALDAZA_ settings given here.</summary>
+    public Process Start(string command, Dictionary<string, string> settings, params string[] args)
     {
         var info = new ProcessStartInfo(command);
         foreach (var arg in args)
@@ -45,9 +47,19 @@ public sealed class WineRelease : IDisposable
             info.Environment[key] = value;
         info.Environment["WINEPREFIX"] = Prefix;
         info.Environment["WINEDEBUG"] = "-all";
-        using var process = Process.Start(info)!;
-        process.WaitForExit();
-        return process.ExitCode;
+        return Process.Start(info)!;
+    }
+
+    public int Run(string command, Dictionary<string, string> settings, params string[] args)
+        => ExitCode(Start(command, settings, args));
+
+    public static int ExitCode(Process process)
+    {
+        using (process)
+        {
+            process.WaitForExit();
+            return process.ExitCode;
+        }
     }
 
     public void Dispose()
@@ -74,7 +86,7 @@ public class WineTests : IClassFixture<WineRelease>
 
     private string Log => Path.Combine(job, "install log.txt");
 
-    private int Update(string installer, Dictionary<string, string> settings, params string[] extra)
+    private Process StartUpdate(string installer, Dictionary<string, string> settings, params string[] extra)
     {
         var args = new List<string>
         {
@@ -82,8 +94,11 @@ public class WineTests : IClassFixture<WineRelease>
             "--installer", WineRelease.WindowsPath(installer), "--log", WineRelease.WindowsPath(Log),
         };
         args.AddRange(extra);
-        return release.Run("wine", settings, args.ToArray());
+        return release.Start("wine", settings, args.ToArray());
     }
+
+    private int Update(string installer, Dictionary<string, string> settings, params string[] extra)
+        => WineRelease.ExitCode(StartUpdate(installer, settings, extra));
 
     private Dictionary<string, string> Signed => new() { ["VALDAZA_CODESIGNING_THUMBPRINT"] = release.Thumbprint };
 
@@ -118,6 +133,26 @@ public class WineTests : IClassFixture<WineRelease>
         Assert.EndsWith(" /VERYSILENT /SUPPRESSMSGBOXES /LOG=\"" + WineRelease.WindowsPath(Log) + "\"", TakeLog());
         Assert.True(File.Exists(Path.Combine(cleanup, "atualizacao_concluida.txt")));
         Assert.Equal("2.4.1", File.ReadAllText(tag));
+    }
+
+    [Fact]
+    public void InstallerOverwrittenBeforeItsLaunchStaysTheCheckedOne()
+    {
+        // A copy of the installer's folder, so that the release's own stays as it is.
+        Assert.Equal(0, release.Run("cp", new(), "-r", Path.GetDirectoryName(release.Setup)!, job));
+        var setup = Path.Combine(job, "Setup", "Setup.exe");
+
+        // Another program is copied over the installer while the helper, past the signature
+        // check, waits 1.5 s before starting it.
+        var helper = StartUpdate(setup, Signed);
+        Thread.Sleep(1000);
+        var copy = release.Run("wine", new(), "cmd", "/c", "copy", "/y",
+            WineRelease.WindowsPath(release.GarreVio), WineRelease.WindowsPath(setup));
+
+        Assert.Equal(0, WineRelease.ExitCode(helper));
+        Assert.NotEqual(0, copy);
+        Assert.Equal(File.ReadAllBytes(release.Setup), File.ReadAllBytes(setup));
+        Assert.Contains("/LOG=", TakeLog());
     }
 
     [Fact]
